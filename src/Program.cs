@@ -131,10 +131,10 @@ namespace CarRouteIdRenumberer
                             if (!routesIds.ContainsKey(lineFields[1]))
                             {
                                 // Using the count as the new id puts undefined routes right after
-                                // the defined ones. Here the old id is field 1, so the prefix is
-                                // its second character, not its first.
+                                // the defined ones. Field 1 holds the bare id, with no '@' before
+                                // it, so the prefix is its first character.
                                 var newRouteId = routesIds.Count.ToString("X");
-                                var cpcPrefix = (fileHasCpc && lineFields[1].Length > 1) ? lineFields[1][1].ToString() : string.Empty;
+                                var cpcPrefix = (fileHasCpc && lineFields[1].Length > 0) ? lineFields[1][0].ToString() : string.Empty;
                                 routesIds.Add(lineFields[1], cpcPrefix + newRouteId);
                                 Console.ForegroundColor = ConsoleColor.Yellow;
                                 Console.WriteLine("Warning: The routeId " + lineFields[1] + " doesn't exist in the routes definitions. Registered as " + cpcPrefix + newRouteId);

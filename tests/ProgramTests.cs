@@ -41,6 +41,14 @@ namespace CarRouteIdRenumberer.Tests
         }
 
         [Fact]
+        public void MigratedFileUndefinedRouteKeepsItsOwnPrefix()
+        {
+            string filePath = WriteCarFile("V1 header\nh2\nu|A7|x\nu|B9|y\n@A7|a\n@A3|b\n");
+
+            Assert.Equal(new[] { "V1 header", "h2", "u|A0|x", "u|B2|y", "@A0|a", "@A1|b" }, Renumber(filePath));
+        }
+
+        [Fact]
         public void EachRewriteKeepsANewBackup()
         {
             string original = "0 header\nh2\nu|5|x\n@5|a\n";
