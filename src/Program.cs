@@ -118,7 +118,7 @@ namespace CarRouteIdRenumberer
                     lineCount++;
                 }
 
-                if (line != null)
+                if (line != null && !(line.Length > 0 && line[0] == '@'))
                 {
                     // Usage lines run until the first line starting with '@'. Only lines with at
                     // least three fields are written. Any other line, including a blank one, is
@@ -144,7 +144,7 @@ namespace CarRouteIdRenumberer
                             tempFileStream.WriteLine(string.Join("|", lineFields));
                         }
                     }
-                    while ((line = file.ReadLine()) != null && line[0] != '@');
+                    while ((line = file.ReadLine()) != null && !(line.Length > 0 && line[0] == '@'));
                 }
 
                 if (line != null)
@@ -163,7 +163,7 @@ namespace CarRouteIdRenumberer
                             tempFileStream.WriteLine("@" + routesIds[currentRouteId] + "|" + lineFields[1]);
                         }
                     }
-                    while ((line = file.ReadLine()) != null && line[0] == '@');
+                    while ((line = file.ReadLine()) != null && line.Length > 0 && line[0] == '@');
                 }
             }
             // The backup is taken before the original is deleted, so a failure here leaves the

@@ -73,5 +73,14 @@ namespace CarRouteIdRenumberer.Tests
             Assert.Equal(original, File.ReadAllText(filePath));
             Assert.False(File.Exists(filePath + ".bkp"));
         }
+
+        [Theory]
+        [InlineData("0 h\nh2\nu|5|x\n\nu|3|y\n@5|a\n@3|b\n", "0 h,h2,u|0|x,u|1|y,@0|a,@1|b")]
+        [InlineData("0 h\nh2\nu|5|x\n\nu|3|y\n@5|a\n@3|b\n\n", "0 h,h2,u|0|x,u|1|y,@0|a,@1|b")]
+        [InlineData("0 h\nh2\n@5|a\n@3|b\n", "0 h,h2,@0|a,@1|b")]
+        public void BlankLinesAndMissingUsagesKeepAllDefinitions(string content, string expected)
+        {
+            Assert.Equal(expected.Split(','), Renumber(WriteCarFile(content)));
+        }
     }
 }
