@@ -170,7 +170,7 @@ namespace CarRouteIdRenumberer
             // original in place.
             CreateBkpFile(filePath);
             File.Delete(filePath);
-            File.Copy(tempFile, filePath);
+            File.Move(tempFile, filePath);
         }
 
         public static void CreateBkpFile(string filePath)
