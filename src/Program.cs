@@ -61,7 +61,7 @@ namespace CarRouteIdRenumberer
                 int lineCount = 0;
                 string line;
                 bool fileHasCpc = false;
-                int cpcIndex = 0;
+                int routeIndex = 0;
                 while ((line = file.ReadLine()) != null)
                 {
                     if (lineCount == 0)
@@ -83,8 +83,8 @@ namespace CarRouteIdRenumberer
                             // the eleventh definition in a CPC file with id "A7" gets "A" + "A",
                             // giving "AA". A repeated definition id makes Add throw, which aborts
                             // the remaining files.
-                            resultDic.Add(currentRouteId, cpcPrefix + cpcIndex.ToString("X"));
-                            cpcIndex++;
+                            resultDic.Add(currentRouteId, cpcPrefix + routeIndex.ToString("X"));
+                            routeIndex++;
                         }
                     }
                     lineCount++;
