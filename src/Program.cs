@@ -175,7 +175,7 @@ namespace CarRouteIdRenumberer
 
         public static void CreateBkpFile(string filePath)
         {
-            var directory = Path.Combine(Path.GetDirectoryName(filePath), Path.GetFileNameWithoutExtension(filePath));
+            var pathWithoutExtension = Path.Combine(Path.GetDirectoryName(filePath), Path.GetFileNameWithoutExtension(filePath));
             var extension = Path.GetExtension(filePath);
             if (!File.Exists(filePath + ".bkp"))
             {
@@ -189,7 +189,7 @@ namespace CarRouteIdRenumberer
                 {
                     // Later backups look like "name (1).car.bkp", numbered from 1 upward until a
                     // free name is found.
-                    newFile = directory + string.Format(" ({0}){1}.bkp", i, extension);
+                    newFile = pathWithoutExtension + string.Format(" ({0}){1}.bkp", i, extension);
                     i++;
                 } while (File.Exists(newFile));
                 File.Copy(filePath, newFile);
